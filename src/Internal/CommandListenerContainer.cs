@@ -42,9 +42,9 @@ namespace CyveZo.XPlatform.RemoteCommunication.Peripheral.Internal
         {
             // Wraps the typed callback so it can be stored untyped; the cast holds because entries
             // are keyed by typeof(T).
-            Task<ResponseBase> CommandWrapper(object sender, CommandBase command)
+            Task<ResponseBase> CommandWrapper(object sender, object command)
             {
-                return callback(sender, (T)command);
+                return callback((T)command);
             }
             lock (_lock)
             {

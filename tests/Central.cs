@@ -3,12 +3,12 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using CyveZo.XPlatform.Ble.Contracts;
-using CyveZo.XPlatform.Logging;
 using CyveZo.XPlatform.RemoteCommunication.Contracts;
 using CyveZo.XPlatform.RemoteCommunication.Domain.BaseClasses;
 using CyveZo.XPlatform.RemoteCommunication.Domain.JSON;
 using CyveZo.XPlatform.RemoteCommunication.Domain.Objects.BleDevice;
 using CyveZo.XPlatform.RemoteCommunication.Domain.System;
+using CyveZo.XPlatform.RemoteCommunication.Domain.Peripheral;
 using CyveZo.XPlatform.RemoteCommunication.Domain.System.ProtocolVersion;
 using CyveZo.XPlatform.RemoteCommunication.Peripheral;
 
@@ -41,11 +41,12 @@ namespace RemoteCommunicationPeripheralTests
         private readonly RemoteCommunicationJsonSerializer _serializer = new RemoteCommunicationJsonSerializer();
         private readonly List<string> _texts = new List<string>();
 
-        public Central(ISystemSettings settings = null, IBleManager bleManager = null)
+        public Central(ISystemSettings settings = null, IBleManager bleManager = null,
+            IRemoteCommunicationCustomInterfaceProvider<IRemoteCommunicationPeripheral> provider = null)
         {
             Peripheral = bleManager == null
                 ? new RemoteCommunicationPeripheral(this, null, _serializer, settings)
-                : new RemoteCommunicationPeripheral(this, bleManager, null, _serializer, null, settings);
+                : new RemoteCommunicationPeripheral(this, bleManager, null, _serializer, provider, settings);
         }
 
         public event EventHandler<string> MessageReceived;

@@ -215,7 +215,7 @@ namespace RemoteCommunicationPeripheralTests
         }
 
         [Fact]
-        public async Task CharacteristicNeedingAuthenticationIsAnsweredInsufficientAuthenticationError()
+        public async Task CharacteristicNeedingAuthenticationIsAnsweredWithErrorsCarryingTheCommandId()
         {
             await ConnectAsync();
             await Ask<DiscoverServicesResponse>(new DiscoverServicesCommand());
@@ -223,9 +223,14 @@ namespace RemoteCommunicationPeripheralTests
 
             var read = await Ask<ReadCharacteristicResponse>(new ReadCharacteristicCommand { ServiceId = ServiceId, CharacteristicId = SecureCharacteristicId });
             var write = await Ask<WriteCharacteristicResponse>(new WriteCharacteristicCommand { ServiceId = ServiceId, CharacteristicId = SecureCharacteristicId, Parameters = { Value = new byte[] { 1 } } });
+            var notify = await Ask<SetNotificationsStatusResponse>(new SetNotificationsStatusCommand { ServiceId = ServiceId, CharacteristicId = SecureCharacteristicId, Parameters = { Enable = true } });
+            var indicate = await Ask<SetIndicationsStatusResponse>(new SetIndicationsStatusCommand { ServiceId = ServiceId, CharacteristicId = SecureCharacteristicId, Parameters = { Enable = true } });
 
             Assert.Equal(ResponseErrors.InsufficientAuthenticationError, read.Error);
             Assert.Equal(ResponseErrors.InsufficientAuthenticationError, write.Error);
+            // Other failures are answered as internal errors, with the command's id like every answer.
+            Assert.Equal(ResponseErrors.InternalServerError, notify.Error);
+            Assert.Equal(ResponseErrors.InternalServerError, indicate.Error);
         }
 
         [Fact]

@@ -35,7 +35,8 @@ namespace RemoteCommunicationPeripheralTests
 
         [Theory]
         [InlineData(2, 5, "2-5")]
-        [InlineData(0, 12, "1-10")]
+        [InlineData(0, 5, "1-10")]
+        [InlineData(3, 11, "1-10")]
         public async Task ProtocolVersionsInsideTheSupportedRangeAreEchoedOthersGetTheFullRange(int min, int max, string expected)
         {
             using var central = new Central();
@@ -160,7 +161,7 @@ namespace RemoteCommunicationPeripheralTests
 
             central.Send(ping);
 
-            Assert.Equal(ping.Id, (await received.Task).Id);
+            Assert.Equal(ping.Id, (await received.Task.WaitAsync(TimeSpan.FromSeconds(5))).Id);
             var acknowledgement = await central.WaitFor<HandledResponse>(r => r.Id == ping.Id);
             Assert.Equal(ResponseErrors.None, acknowledgement.Error);
         }

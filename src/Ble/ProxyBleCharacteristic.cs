@@ -179,7 +179,7 @@ namespace CyveZo.XPlatform.RemoteCommunication.Peripheral.Ble
             catch (Exception exception)
             {
                 _logger.Error(exception, $"Error handing {nameof(SetNotificationsStatusCommand)} with id {command.Id}: {exception.Message}.");
-                return new SetNotificationsStatusResponse(ResponseErrors.InternalServerError, $"Error handing {nameof(SetNotificationsStatus)} command with id {command.Id} {exception.Message}");
+                return new SetNotificationsStatusResponse(ResponseErrors.InternalServerError, $"Error handing {nameof(SetNotificationsStatus)} command with id {command.Id} {exception.Message}") { Id = command.Id };
             }
         }
 
@@ -205,7 +205,7 @@ namespace CyveZo.XPlatform.RemoteCommunication.Peripheral.Ble
             catch (Exception exception)
             {
                 _logger.Error(exception, $"Error handing {nameof(SetIndicationsStatusCommand)} with id {command.Id}: {exception.Message}.");
-                return new SetIndicationsStatusResponse(ResponseErrors.InternalServerError, $"Error handing {nameof(SetIndicationsStatus)} command with id {command.Id} {exception.Message}");
+                return new SetIndicationsStatusResponse(ResponseErrors.InternalServerError, $"Error handing {nameof(SetIndicationsStatus)} command with id {command.Id} {exception.Message}") { Id = command.Id };
             }
         }
 

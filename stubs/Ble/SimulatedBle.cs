@@ -95,6 +95,7 @@ namespace BleSimulation
         public const int LocalHostTerminated = 0x16;
 
         private readonly int _maxMtuSize;
+        private readonly HashSet<SimulatedBleService> _discovered = new HashSet<SimulatedBleService>();
 
         public SimulatedBleDevice(Guid deviceId, string name, int rssi, SignalStrength signalStrength, int maxMtuSize, params SimulatedBleService[] services)
         {
@@ -129,6 +130,11 @@ namespace BleSimulation
         /// </summary>
         public int MtuSize { get; private set; } = 23;
 
+        /// <summary>
+        /// Starts at 27 octets, the length every link has before an update.
+        /// </summary>
+        public int PacketLength { get; private set; } = 27;
+
         public IReadOnlyList<SimulatedBleService> Services { get; }
 
         public Task Connect()
@@ -146,13 +152,21 @@ namespace BleSimulation
 
         public Task<IEnumerable<IBleService>> DiscoverServices(Uuid[] serviceIds)
         {
-            return Task.FromResult(Services.Where(s => Simulation.Matches(serviceIds, s.Uuid)).Cast<IBleService>().ToList().AsEnumerable());
+            return Task.FromResult(Discovered(Services.Where(s => Simulation.Matches(serviceIds, s.Uuid))));
         }
 
         /// <summary>
-        /// The simulated services are read from memory on each discovery, so there is no cache to forget.
+        /// Forgets what was discovered: its services refuse discovery until they are discovered again.
         /// </summary>
-        public Task ForgetServices() => Task.CompletedTask;
+        public Task ForgetServices()
+        {
+            lock (_discovered)
+            {
+                _discovered.Clear();
+            }
+
+            return Task.CompletedTask;
+        }
 
         /// <summary>
         /// Raises the MTU to the largest the device takes.
@@ -167,6 +181,7 @@ namespace BleSimulation
 
         public Task UpdatePacketLength(int requestedLength)
         {
+            PacketLength = requestedLength;
             PacketLengthUpdate?.Invoke(this, new PacketLengthUpdateEventArgs(requestedLength, requestedLength));
             return Task.CompletedTask;
         }
@@ -189,6 +204,28 @@ namespace BleSimulation
             ConnectionParameterUpdate?.Invoke(this, new ConnectionParametersUpdateEventArgs(latency, minConnectionIntervalMs, maxConnectionIntervalMs, supervisionTimeoutMs));
         }
 
+        internal IEnumerable<IBleService> Discovered(IEnumerable<SimulatedBleService> services)
+        {
+            var list = services.ToList();
+            lock (_discovered)
+            {
+                _discovered.UnionWith(list);
+            }
+
+            return list;
+        }
+
+        internal void CheckDiscovered(SimulatedBleService service)
+        {
+            lock (_discovered)
+            {
+                if (!_discovered.Contains(service))
+                {
+                    throw new InvalidOperationException($"Service {service.Uuid} is not discovered");
+                }
+            }
+        }
+
         private void SetState(DeviceState state)
         {
             var oldState = State;
@@ -201,6 +238,7 @@ namespace BleSimulation
     {
         private readonly SimulatedBleCharacteristic[] _characteristics;
         private readonly SimulatedBleService[] _includedServices;
+        private SimulatedBleDevice _device;
 
         public SimulatedBleService(Uuid uuid, SimulatedBleCharacteristic[] characteristics, params SimulatedBleService[] includedServices)
         {
@@ -214,21 +252,23 @@ namespace BleSimulation
         }
 
         public Uuid Uuid { get; }
-        public IBleDevice Device { get; private set; }
+        public IBleDevice Device => _device;
 
         public Task<IEnumerable<IBleCharacteristic>> DiscoverCharacteristics(Uuid[] characteristicIds)
         {
+            _device.CheckDiscovered(this);
             return Task.FromResult(_characteristics.Where(c => Simulation.Matches(characteristicIds, c.Uuid)).Cast<IBleCharacteristic>().ToList().AsEnumerable());
         }
 
         public Task<IEnumerable<IBleService>> DiscoverIncludedServices()
         {
-            return Task.FromResult(_includedServices.Cast<IBleService>().ToList().AsEnumerable());
+            _device.CheckDiscovered(this);
+            return Task.FromResult(_device.Discovered(_includedServices));
         }
 
-        internal void Attach(IBleDevice device)
+        internal void Attach(SimulatedBleDevice device)
         {
-            Device = device;
+            _device = device;
             foreach (var service in _includedServices)
             {
                 service.Attach(device);
@@ -299,12 +339,14 @@ namespace BleSimulation
 
         private Task SetNotifying(bool on)
         {
+            _value.CheckAuthentication();
             _notifying = on;
             return Task.CompletedTask;
         }
 
         private Task SetIndicating(bool on)
         {
+            _value.CheckAuthentication();
             _indicating = on;
             return Task.CompletedTask;
         }
@@ -363,7 +405,7 @@ namespace BleSimulation
             _value = value.ToArray();
         }
 
-        private void CheckAuthentication()
+        public void CheckAuthentication()
         {
             if (_requiresAuthentication)
             {

@@ -114,7 +114,7 @@ namespace CyveZo.XPlatform.RemoteCommunication.Peripheral
             RemoteChannelPeripheralRouter = new RemoteChannelPeripheralRouter(channel, LoggerFactory, settings, serializer);
             CommandDispatcher = new CommandDispatcher(RemoteChannelPeripheralRouter, LoggerFactory);
             //Handle supported protocol versions
-            _protocolVersionCommandsHandler = new ProtocolVersionCommandsHandler(CommandDispatcher, loggerFactory);
+            _protocolVersionCommandsHandler = new ProtocolVersionCommandsHandler(CommandDispatcher, LoggerFactory);
             //Couple logging factory to remote channel
             _remoteLoggerFactory.Initialize(CommandDispatcher, RemoteChannelPeripheralRouter);
             // Reset commands are routed to HandleResetSystemCommand for the lifetime of this
@@ -197,7 +197,7 @@ namespace CyveZo.XPlatform.RemoteCommunication.Peripheral
             IRemoteCommunicationCustomInterfaceProvider<IRemoteCommunicationPeripheral> customInterfaceProvider = null)
         {
             // Same registration as the BLE constructor overload; each call replaces the proxy, the
-            // provider and the interface map without disposing the earlier proxy.
+            // provider and the interface map, disposing the earlier proxy.
             RegisterBleInterfaces(bleManager, customInterfaceProvider);
             return Task.CompletedTask;
         }
@@ -215,6 +215,7 @@ namespace CyveZo.XPlatform.RemoteCommunication.Peripheral
             // Checked before anything is replaced, so a null manager leaves the earlier
             // registration in place.
             BleManager = bleManager ?? throw new ArgumentNullException(nameof(bleManager));
+            _proxyBleManager?.Dispose();
             _proxyBleManager = new ProxyBleManager(bleManager, RemoteChannelPeripheralRouter, CommandDispatcher, LoggerFactory);
             _customInterfaceProvider = customInterfaceProvider;
 

@@ -243,6 +243,10 @@ namespace RemoteCommunicationPeripheralTests
             var read = await Ask<ReadDescriptorResponse>(new ReadDescriptorCommand { ServiceId = ServiceId, CharacteristicId = CharacteristicId, DescriptorId = DescriptorId });
 
             Assert.Equal(new byte[] { 1, 0 }, read.Value);
+            // The stack forgets its services by itself; discovery then fails, answered with the command's id.
+            await _device.ForgetServices();
+            var failed = await Ask<DiscoverDescriptorsResponse>(new DiscoverDescriptorsCommand { ServiceId = ServiceId, CharacteristicId = CharacteristicId });
+            Assert.Equal(ResponseErrors.InternalServerError, failed.Error);
         }
 
         [Fact]

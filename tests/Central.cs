@@ -58,10 +58,16 @@ namespace RemoteCommunicationPeripheralTests
             get { lock (_texts) return _texts.ToArray(); }
         }
 
+        /// <summary>
+        /// While set, every text the peripheral sends fails.
+        /// </summary>
+        public bool Unreachable { get; set; }
+
         public List<CommandRoot> Roots => Texts.Select(_serializer.Deserialize).ToList();
 
         public Task SendAsync(string message)
         {
+            if (Unreachable) return Task.FromException(new InvalidOperationException("The central is unreachable"));
             lock (_texts) _texts.Add(message);
             return Task.CompletedTask;
         }

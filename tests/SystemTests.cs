@@ -1,10 +1,15 @@
 using System;
 using System.Linq;
 using System.Reflection;
+using System.Threading;
 using System.Threading.Tasks;
+using BleSimulation;
+using CyveZo.XPlatform.Ble.Contracts;
 using CyveZo.XPlatform.Logging;
+using CyveZo.XPlatform.RemoteCommunication.Central.Master;
 using CyveZo.XPlatform.RemoteCommunication.Domain.BaseClasses;
 using CyveZo.XPlatform.RemoteCommunication.Domain.Objects.System;
+using CyveZo.XPlatform.RemoteCommunication.Domain.Peripheral;
 using CyveZo.XPlatform.RemoteCommunication.Domain.System;
 using CyveZo.XPlatform.RemoteCommunication.Domain.System.ProtocolVersion;
 using CyveZo.XPlatform.RemoteCommunication.Domain.System.RemoteLogging;
@@ -45,6 +50,16 @@ namespace RemoteCommunicationPeripheralTests
             var response = await central.Ask<GetSupportedProtocolVersionsResponse>(command);
 
             Assert.Equal(expected, response.Versions.ToString());
+        }
+
+        [Fact]
+        public async Task ProtocolVersionsAskedWithoutARangeAreAnsweredWithAnErrorCarryingTheCommandId()
+        {
+            using var central = new Central();
+
+            var response = await central.Ask<GetSupportedProtocolVersionsResponse>(new GetSupportedProtocolVersionsCommand());
+
+            Assert.Equal(ResponseErrors.Error, response.Error);
         }
 
         [Fact]
@@ -97,6 +112,24 @@ namespace RemoteCommunicationPeripheralTests
             Assert.Equal(exception.StackTrace.Substring(0, 4000), logged.StackTrace);
         }
 
+        /// <summary>
+        /// Not async: xunit reports here what an async void method of the peripheral throws.
+        /// </summary>
+        [Fact]
+        public void RemoteLoggingToAnUnreachableCentralDropsTheEntry()
+        {
+            using var central = new Central();
+            var logger = central.Peripheral.LoggerFactory.CreateLogger("Lost");
+            central.Send(new ConfigureRemoteLoggingCommand
+            {
+                RemoteLoggingParameters = new[] { new RemoteLoggingParameter { LoggerNameFilter = "Lost", LogLevel = LogLevel.Error } }
+            });
+            Assert.Single(central.Messages<ConfigureRemoteLoggingResponse>());
+            central.Unreachable = true;
+
+            logger.Error("not sent");
+        }
+
         private static Exception ThrowFrom(int depth)
         {
             try
@@ -147,15 +180,60 @@ namespace RemoteCommunicationPeripheralTests
         }
 
         [Fact]
+        public async Task DeviceListenerRegisteredWhileTheDevicesLastOneIsUnregisteredKeepsAnswering()
+        {
+            using var central = new Central();
+            await central.Peripheral.InitializeAsync();
+            var dispatcher = central.Peripheral.CommandDispatcher;
+            var device = new SimulatedBleDevice(Guid.NewGuid(), "Thermometer", -60, SignalStrength.Medium, 23);
+            CommandListener<DeviceEchoCommand> other = command => Task.FromResult<ResponseBase>(new EchoResponse { Id = command.Id });
+            var answers = 0;
+            CommandListener<DeviceEchoCommand> kept = command =>
+            {
+                answers++;
+                return Task.FromResult<ResponseBase>(new EchoResponse { Id = command.Id });
+            };
+            var stop = false;
+            // Another listener of the same device comes and goes all the while.
+            var churn = Task.Run(() =>
+            {
+                while (!Volatile.Read(ref stop))
+                {
+                    dispatcher.RegisterDeviceListener(device, other);
+                    dispatcher.UnregisterDeviceListener(device, other);
+                }
+            });
+            try
+            {
+                for (var i = 1; i <= 20000; i++)
+                {
+                    dispatcher.RegisterDeviceListener(device, kept);
+                    central.Send(new DeviceEchoCommand { DeviceId = device.DeviceId });
+                    Assert.Equal(i, answers);
+                    dispatcher.UnregisterDeviceListener(device, kept);
+                }
+            }
+            finally
+            {
+                Volatile.Write(ref stop, true);
+                await churn;
+            }
+        }
+
+        [Fact]
         public async Task CentralsEventReachesItsListenerAndIsAcknowledged()
         {
             using var central = new Central();
             var received = new TaskCompletionSource<PingEvent>();
-            central.Peripheral.EventDispatcher.RegisterEventListener<PingEvent>((sender, e) =>
+            EventListener<PingEvent> listener = null;
+            listener = (sender, e) =>
             {
+                // A listener may unregister itself while it is called.
+                central.Peripheral.EventDispatcher.UnregisterEventListener(listener);
                 received.SetResult(e);
                 return Task.CompletedTask;
-            });
+            };
+            central.Peripheral.EventDispatcher.RegisterEventListener(listener);
             await central.Peripheral.InitializeAsync();
             var ping = new PingEvent();
 

@@ -24,6 +24,7 @@ namespace CyveZo.XPlatform.RemoteCommunication.Peripheral.Ble
         private bool _disposed;
 
         private readonly Dictionary<IBleDescriptor, ProxyBleDescriptor> _descriptors;
+        private readonly object _descriptorsLock = new object();
         /// <summary>
         /// A single shared empty array is returned whenever discovery yields no descriptors.
         /// </summary>
@@ -73,11 +74,14 @@ namespace CyveZo.XPlatform.RemoteCommunication.Peripheral.Ble
                 }
                 // Each descriptor proxy owns its own listener registrations, so disposing it here
                 // detaches those as well before the dictionary is cleared.
-                foreach (var proxyDescriptor in _descriptors)
+                lock (_descriptorsLock)
                 {
-                    proxyDescriptor.Value.Dispose();
+                    foreach (var proxyDescriptor in _descriptors)
+                    {
+                        proxyDescriptor.Value.Dispose();
+                    }
+                    _descriptors.Clear();
                 }
-                _descriptors.Clear();
                 _disposed = true;
             }
         }
@@ -222,9 +226,12 @@ namespace CyveZo.XPlatform.RemoteCommunication.Peripheral.Ble
                 // discovery does not create a second proxy for the same descriptor. Example: if
                 // the first call finds A and B and the second finds B and C, only C is added.
                 // Descriptors missing from a later result stay in the dictionary until Dispose.
-                foreach (var descriptor in discoveredDescriptors.Except(_descriptors.Keys))
+                lock (_descriptorsLock)
                 {
-                    _descriptors[descriptor] = new ProxyBleDescriptor(descriptor, _commandDispatcher, _loggerFactory);
+                    foreach (var descriptor in discoveredDescriptors.Except(_descriptors.Keys))
+                    {
+                        _descriptors[descriptor] = new ProxyBleDescriptor(descriptor, _commandDispatcher, _loggerFactory);
+                    }
                 }
                 return new DiscoverDescriptorsResponse
                 {
@@ -235,7 +242,7 @@ namespace CyveZo.XPlatform.RemoteCommunication.Peripheral.Ble
             catch (Exception exception)
             {
                 _logger.Error(exception, $"Error handing {nameof(DiscoverDescriptorsCommand)} with id {command.Id}: {exception.Message}.");
-                return new DiscoverDescriptorsResponse(ResponseErrors.InternalServerError, $"Error handing {nameof(DiscoverDescriptors)} command with id {command.Id} {exception.Message}");
+                return new DiscoverDescriptorsResponse(ResponseErrors.InternalServerError, $"Error handing {nameof(DiscoverDescriptors)} command with id {command.Id} {exception.Message}") { Id = command.Id };
             }
         }
 

@@ -69,14 +69,17 @@ namespace CyveZo.XPlatform.RemoteCommunication.Peripheral.Ble
                 UnregisterDeviceEvents();
                 UnregisterListeners();
 
-                // The service proxies are disposed here without taking the services lock, unlike
-                // in ForgetServices.
-                foreach (var service in _services)
+                // The services lock is taken as in ForgetServices, since a discovery may still be
+                // changing the map.
+                lock (_servicesLock)
                 {
-                    service.Value.Dispose();
-                }
+                    foreach (var service in _services)
+                    {
+                        service.Value.Dispose();
+                    }
 
-                _services.Clear();
+                    _services.Clear();
+                }
                 _disposed = true;
             }
         }
@@ -165,6 +168,11 @@ namespace CyveZo.XPlatform.RemoteCommunication.Peripheral.Ble
             }
             catch (Exception exception)
             {
+                // A device left connected gets its handlers back, detached above.
+                if (!IsDisconnected)
+                {
+                    RegisterDeviceEvents();
+                }
                 _logger.Error(exception, "Exception occurred while handling DiscoverServicesCommand: " + exception.Message);
                 return new DisconnectResponse(ResponseErrors.UnknownError, $"Exception occurred while handling DiscoverServicesCommand with Id {command.Id}, {_bleDevice.DeviceId} {exception.Message}")
                     { Id = command.Id, DeviceId = _bleDevice.DeviceId };

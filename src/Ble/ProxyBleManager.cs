@@ -22,11 +22,7 @@ namespace CyveZo.XPlatform.RemoteCommunication.Peripheral.Ble
     {
         private readonly IBleManager _bleManager;
         private readonly IRemoteChannelPeripheralRouter _remoteChannelPeripheralRouter;
-        /// <summary>
-        /// Not readonly because RemoveDisconnectedDevices swaps in a new dictionary; readers that
-        /// captured the old instance keep seeing it.
-        /// </summary>
-        private ConcurrentDictionary<Guid, ProxyBleDevice> _devices;
+        private readonly ConcurrentDictionary<Guid, ProxyBleDevice> _devices;
         private readonly ILoggerFactory _loggerFactory;
         private readonly ICommandDispatcher _commandDispatcher;
         private bool _disposed;
@@ -86,17 +82,14 @@ namespace CyveZo.XPlatform.RemoteCommunication.Peripheral.Ble
 
         private void RemoveDisconnectedDevices()
         {
-            // The disconnected set is snapshotted first so the same list drives both the rebuild
+            // The disconnected set is snapshotted first so the same list drives both the removal
             // and the disposal.
             var disconnectedDevices = _devices.Where(d => d.Value.IsDisconnected).ToList();
-            var connectedDevices = _devices.Except(disconnectedDevices);
-            // Rebuilds rather than removing in place; an add from DeviceUpdate between the
-            // snapshot and this assignment can be lost.
-            _devices = new ConcurrentDictionary<Guid, ProxyBleDevice>(connectedDevices.ToDictionary(e => e.Key, e => e.Value));
             foreach (var device in disconnectedDevices)
             {
-                // Disposal happens after the swap, so the live dictionary never holds a disposed
-                // proxy.
+                // Removed in place, so a device added by DeviceUpdate meanwhile stays; disposal
+                // follows the removal, so the dictionary never holds a disposed proxy.
+                _devices.TryRemove(device.Key, out _);
                 device.Value.Dispose();
             }
         }
@@ -206,6 +199,8 @@ namespace CyveZo.XPlatform.RemoteCommunication.Peripheral.Ble
                     _bleManager.ScanStateChanged -= BleManagerScanStateChanged;
                     _bleManager.Dispose();
                 }
+                _commandDispatcher.UnregisterListener<StartScanCommand>(StartScanCommand);
+                _commandDispatcher.UnregisterListener<StopScanCommand>(StopScanCommand);
                 CleanupDevices();
                 _disposed = true;
             }

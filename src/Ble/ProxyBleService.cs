@@ -26,13 +26,10 @@ namespace CyveZo.XPlatform.RemoteCommunication.Peripheral.Ble
         private readonly ILoggerFactory _loggerFactory;
         private bool _disposed;
         private readonly Dictionary<IBleCharacteristic, ProxyBleCharacteristic> _characteristics;
-        /// <summary>
-        /// Accessed without a lock, unlike _characteristics, so concurrent included-service
-        /// discoveries are not serialized.
-        /// </summary>
         private readonly Dictionary<IBleService, ProxyBleService> _includedServices;
         public Uuid Uuid => _bleService.Uuid;
         private readonly object _characteristicsLock = new object();
+        private readonly object _includedServicesLock = new object();
         
         public ProxyBleService(IBleService service, IRemoteChannelPeripheralRouter peripheralRouter, ICommandDispatcher commandDispatcher, ILoggerFactory loggerFactory)
         {
@@ -59,8 +56,11 @@ namespace CyveZo.XPlatform.RemoteCommunication.Peripheral.Ble
                 // Only services not seen before get a proxy; rediscovery reuses existing ones and
                 // never registers listeners twice. The response still lists every discovered
                 // service.
-                foreach (var service in result.Except(_includedServices.Keys))
-                    _includedServices[service] = new ProxyBleService(service, _peripheralRouter, _commandDispatcher, _loggerFactory);
+                lock (_includedServicesLock)
+                {
+                    foreach (var service in result.Except(_includedServices.Keys))
+                        _includedServices[service] = new ProxyBleService(service, _peripheralRouter, _commandDispatcher, _loggerFactory);
+                }
                 return new DiscoverIncludedServicesResponse{Id = command.Id, Services = result.Select(s => s.Uuid).ToArray()};
             }
             catch (Exception ex)
@@ -120,13 +120,19 @@ namespace CyveZo.XPlatform.RemoteCommunication.Peripheral.Ble
             _commandDispatcher.UnregisterServiceListener<DiscoverCharacteristicsCommand>(_bleService, DiscoverCharacteristicsCommand);
             _commandDispatcher.UnregisterServiceListener<DiscoverIncludedServicesCommand>(_bleService, DiscoverIncludedServices);
 
-            foreach (var characteristic in _characteristics)
-                characteristic.Value.Dispose();
-            _characteristics.Clear();
+            lock (_characteristicsLock)
+            {
+                foreach (var characteristic in _characteristics)
+                    characteristic.Value.Dispose();
+                _characteristics.Clear();
+            }
 
-            foreach (var service in _includedServices)
-                service.Value.Dispose();
-            _includedServices.Clear();
+            lock (_includedServicesLock)
+            {
+                foreach (var service in _includedServices)
+                    service.Value.Dispose();
+                _includedServices.Clear();
+            }
             _disposed = true;
         }
     }

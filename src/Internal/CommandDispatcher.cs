@@ -30,6 +30,12 @@ namespace CyveZo.XPlatform.RemoteCommunication.Peripheral.Internal
         /// </summary>
         private readonly ConcurrentDictionary<CombinedGuidKey, CommandListenerContainer> _listenersWithId;
 
+        /// <summary>
+        /// Keyed registrations and unregistrations take this lock, so a container is never removed
+        /// while a listener is being added to it.
+        /// </summary>
+        private readonly object _listenersWithIdLock = new object();
+
         private static readonly ResponseBase[] EmptyResponse = Array.Empty<ResponseBase>();
         private readonly ILogger _logger;
 
@@ -246,27 +252,31 @@ namespace CyveZo.XPlatform.RemoteCommunication.Peripheral.Internal
         {
             // GetOrAdd makes the container creation atomic per key; concurrent registrations share
             // one container.
-            _listenersWithId.GetOrAdd(key, _ => new CommandListenerContainer(_logger))
-                .RegisterListener(callback);
+            lock (_listenersWithIdLock)
+            {
+                _listenersWithId.GetOrAdd(key, _ => new CommandListenerContainer(_logger))
+                    .RegisterListener(callback);
+            }
         }
 
         private void UnregisterListener<T>(CombinedGuidKey key, CommandListener<T> callback) where T : CommandBase
         {
-            // The check and the later indexer read are separate steps; a concurrent removal of the
-            // key between them makes the indexer throw KeyNotFoundException.
-            if (!_listenersWithId.ContainsKey(key))
+            lock (_listenersWithIdLock)
             {
-                _logger.Error($"Unable to identify listener with Key={key}");
-                return;
-            }
+                if (!_listenersWithId.ContainsKey(key))
+                {
+                    _logger.Error($"Unable to identify listener with Key={key}");
+                    return;
+                }
 
-            var container = _listenersWithId[key];
-            container.UnregisterListener(callback);
-            // Dropping the empty container keeps the map from growing with keys of devices that
-            // have gone.
-            if (!container.Any())
-            {
-                _listenersWithId.TryRemove(key, out _);
+                var container = _listenersWithId[key];
+                container.UnregisterListener(callback);
+                // Dropping the empty container keeps the map from growing with keys of devices that
+                // have gone.
+                if (!container.Any())
+                {
+                    _listenersWithId.TryRemove(key, out _);
+                }
             }
         }
     }

@@ -17,6 +17,7 @@ namespace CyveZo.XPlatform.RemoteCommunication.Peripheral.Internal
         private readonly ILogger _logger;
         private readonly EventListenerContainer _listenersNoId;
         private readonly IRemoteChannelPeripheralRouter _router;
+        private readonly object _registerLock = new object();
         private bool _disposed;
 
         public EventDispatcher(IRemoteChannelPeripheralRouter peripheralRouter, ILoggerFactory loggerFactory)
@@ -45,11 +46,10 @@ namespace CyveZo.XPlatform.RemoteCommunication.Peripheral.Internal
             }
 
             //Dispatch the base event.
-            if (_listenersNoId.ContainsKey(eventObject.GetType()))
+            // A copy, so listeners may register or unregister during dispatch; null when none.
+            var callbackList = _listenersNoId[eventObject.GetType()];
+            if (callbackList != null)
             {
-                // This is the live list, not a copy; registering or unregistering for this type
-                // during dispatch can make the foreach throw.
-                var callbackList = _listenersNoId[eventObject.GetType()];
                 foreach (var listener in callbackList)
                     await listener.Dispatch(eventObject).ConfigureAwait(false);
             }
@@ -58,13 +58,17 @@ namespace CyveZo.XPlatform.RemoteCommunication.Peripheral.Internal
 
         public void RegisterEventListener<T>(EventListener<T> callback) where T : EventBase
         {
-            // Allows one listener per event type; a second registration is logged and ignored.
-            if (_listenersNoId.ContainsKey(typeof(T)))
+            // Allows one listener per event type; a second registration is logged and ignored. The
+            // lock keeps two concurrent registrations from both passing the check.
+            lock (_registerLock)
             {
-                _logger.Error($"Listener of type {typeof(T)} already registered");
-                return;
+                if (_listenersNoId.ContainsKey(typeof(T)))
+                {
+                    _logger.Error($"Listener of type {typeof(T)} already registered");
+                    return;
+                }
+                _listenersNoId.RegisterListener(callback);
             }
-            _listenersNoId.RegisterListener(callback);
         }
         
         public void UnregisterEventListener<T>(EventListener<T> callback) where T : EventBase

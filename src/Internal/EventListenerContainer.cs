@@ -31,8 +31,8 @@ namespace CyveZo.XPlatform.RemoteCommunication.Peripheral.Internal
             {
                 lock (_lock)
                 {
-                    // Returns the stored list itself, so enumeration happens outside the lock.
-                    return _listeners.TryGetValue(eventType, out var list) ? list : null;
+                    // Hands out a snapshot copy, so callers can enumerate outside the lock.
+                    return _listeners.TryGetValue(eventType, out var list) ? list.ToList() : null;
                 }
             }
         }

@@ -67,7 +67,7 @@ namespace CyveZo.XPlatform.RemoteCommunication.Peripheral.System
                 _logger.Error(ex, $"Error handling {nameof(GetSupportedProtocolVersionsCommand)} with id {command.Id}: {ex.Message}. Inner exception: {ex.InnerException?.Message}");
                 // Failures are returned as an error response instead of thrown, so the dispatcher
                 // still receives a reply.
-                return new GetSupportedProtocolVersionsResponse(ResponseErrors.Error, $"Error handing GetSupportedProtocolVersions command with id {command.Id}");
+                return new GetSupportedProtocolVersionsResponse(ResponseErrors.Error, $"Error handing GetSupportedProtocolVersions command with id {command.Id}") { Id = command.Id };
             }
         }
     }

@@ -334,6 +334,7 @@ namespace BleSimulation
 
         public Task<IEnumerable<IBleDescriptor>> DiscoverDescriptors(Uuid[] descriptorIds)
         {
+            ((SimulatedBleDevice)Service.Device).CheckDiscovered((SimulatedBleService)Service);
             return Task.FromResult(_descriptors.Where(d => Simulation.Matches(descriptorIds, d.Uuid)).Cast<IBleDescriptor>().ToList().AsEnumerable());
         }
 

@@ -91,8 +91,16 @@ namespace CyveZo.XPlatform.RemoteCommunication.Peripheral.System.Logging
                     stackTrace = stackTrace.Remove(MAX_CHARACTERS_OF_STACK_TRACE_TO_TRANSMIT);
                 }
 
-                await _remoteLoggerFactory.SendAsync(new MessageLoggedEvent(LoggerName, logLevel, logMessage, exception?.Message,
-                    stackTrace)).ConfigureAwait(false);
+                // Async void, so a failed send is caught here and the entry dropped; logging the
+                // failure would only go to the same channel again.
+                try
+                {
+                    await _remoteLoggerFactory.SendAsync(new MessageLoggedEvent(LoggerName, logLevel, logMessage, exception?.Message,
+                        stackTrace)).ConfigureAwait(false);
+                }
+                catch (Exception)
+                {
+                }
             }
         }
     }

@@ -148,10 +148,10 @@ namespace CyveZo.XPlatform.RemoteCommunication.Peripheral.System.Logging
         /// </summary>
         public void Dispose()
         {
-            // Assumes Initialize has run, because _dispatcher is used here without a null check.
+            // Before Initialize there is no dispatcher and no listener to remove.
             if (!_disposed)
             {
-                _dispatcher.UnregisterListener<ConfigureRemoteLoggingCommand>(ConfigureRemoteLoggingForAllLoggers);
+                _dispatcher?.UnregisterListener<ConfigureRemoteLoggingCommand>(ConfigureRemoteLoggingForAllLoggers);
                 _dispatcher = null;
                 _remoteChannelPeripheralRouter = null;
                 _disposed = true;

@@ -76,25 +76,25 @@ namespace CyveZo.XPlatform.RemoteCommunication.Peripheral.Internal
                 handled = true;
             }
 
-            if (command is DeviceCommandBase deviceBaseEvent)
+            if (command is DeviceCommandBase deviceCommand)
             {
                 // Order matters: the most specific command type is tested first, so a descriptor
                 // command is never routed by its characteristic or service key.
-                if (deviceBaseEvent is DescriptorCommandBase descriptorCommand)
+                if (deviceCommand is DescriptorCommandBase descriptorCommand)
                 {
                     responses.AddRange(await HandleDescriptorMessage(descriptorCommand, handled).ConfigureAwait(false));
                 }
-                else if (deviceBaseEvent is CharacteristicCommandBase characteristicCommandBase)
+                else if (deviceCommand is CharacteristicCommandBase characteristicCommandBase)
                 {
                     responses.AddRange(await HandleCharacteristicMessage(characteristicCommandBase, handled).ConfigureAwait(false));
                 }
-                else if (deviceBaseEvent is ServiceCommandBase serviceCommand)
+                else if (deviceCommand is ServiceCommandBase serviceCommand)
                 {
                     responses.AddRange(await HandleServiceMessage(serviceCommand, handled).ConfigureAwait(false));
                 }
                 else
                 {
-                    responses.AddRange(await HandleDeviceMessage(deviceBaseEvent, handled).ConfigureAwait(false));
+                    responses.AddRange(await HandleDeviceMessage(deviceCommand, handled).ConfigureAwait(false));
                 }
 
                 // Any device-scoped command counts as handled here even when no keyed listener
@@ -112,12 +112,12 @@ namespace CyveZo.XPlatform.RemoteCommunication.Peripheral.Internal
             return responses;
         }
 
-        private Task<IEnumerable<ResponseBase>> HandleDeviceMessage(DeviceCommandBase deviceBaseEvent, 
+        private Task<IEnumerable<ResponseBase>> HandleDeviceMessage(DeviceCommandBase deviceCommand, 
             bool handled)
         {
-            var deviceId = deviceBaseEvent.DeviceId;
+            var deviceId = deviceCommand.DeviceId;
             var combinedGuidKey = CombinedGuidKey.DeviceKey(deviceId);
-            return HandleCombinedMessage(combinedGuidKey, deviceId, deviceBaseEvent, handled);
+            return HandleCombinedMessage(combinedGuidKey, deviceId, deviceCommand, handled);
         }
 
         private Task<IEnumerable<ResponseBase>> HandleServiceMessage(ServiceCommandBase command, bool handled)
@@ -177,11 +177,11 @@ namespace CyveZo.XPlatform.RemoteCommunication.Peripheral.Internal
             {
                 try
                 {
-                    var task = listeners.Select(x =>
+                    var tasks = listeners.Select(x =>
                     {
                         return x.Dispatch(commandObject);
                     }).ToArray();
-                    var result = await Task.WhenAll(task).ConfigureAwait(false);
+                    var result = await Task.WhenAll(tasks).ConfigureAwait(false);
                     responses.AddRange(result);
                 }
                 catch (Exception ex)

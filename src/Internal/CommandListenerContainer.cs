@@ -24,14 +24,14 @@ namespace CyveZo.XPlatform.RemoteCommunication.Peripheral.Internal
             _listeners = new Dictionary<Type, List<CommandListenerProxy>>();
         }
 
-        public IReadOnlyList<CommandListenerProxy> this[Type eventType]
+        public IReadOnlyList<CommandListenerProxy> this[Type commandType]
         {
             get
             {
                 lock (_lock)
                 {
                     // Hands out a snapshot copy, so callers can enumerate outside the lock.
-                    return _listeners.TryGetValue(eventType, out var list)
+                    return _listeners.TryGetValue(commandType, out var list)
                         ? list?.ToList().AsReadOnly()
                         : null;
                 }
@@ -81,16 +81,16 @@ namespace CyveZo.XPlatform.RemoteCommunication.Peripheral.Internal
             }
         }
 
-        public bool ContainsKey(Type eventType)
+        public bool ContainsKey(Type commandType)
         {
-            if (eventType == null)
+            if (commandType == null)
             {
                 return false;
             }
 
             lock (_lock)
             {
-                return _listeners.ContainsKey(eventType);
+                return _listeners.ContainsKey(commandType);
             }
         }
 

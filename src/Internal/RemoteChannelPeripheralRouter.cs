@@ -41,14 +41,14 @@ namespace CyveZo.XPlatform.RemoteCommunication.Peripheral.Internal
 
         public override async Task InitializeAsync()
         {
-            var assembliy = typeof(RemoteChannelPeripheralRouter).GetTypeInfo().Assembly;
+            var assembly = typeof(RemoteChannelPeripheralRouter).GetTypeInfo().Assembly;
             // SingleOrDefault throws if the attribute appears more than once; with no attribute
             // nothing is announced and State stays unchanged.
-            var versionAttrib = assembliy.GetCustomAttributes<AssemblyFileVersionAttribute>().SingleOrDefault();
+            var versionAttrib = assembly.GetCustomAttributes<AssemblyFileVersionAttribute>().SingleOrDefault();
             if (versionAttrib != null)
             {
                 var version = versionAttrib.Version;
-                var assemblyName = assembliy.GetName();
+                var assemblyName = assembly.GetName();
 
                 var ev = new PeripheralInitializedEvent
                 {

@@ -43,9 +43,9 @@ namespace CyveZo.XPlatform.RemoteCommunication.Peripheral.System.Logging
         {
             // The factory delegate can run more than once under contention, but only one instance
             // is stored. New loggers pick up the filters already configured.
-            return _loggers.GetOrAdd(loggerName, loggerName2 =>
+            return _loggers.GetOrAdd(loggerName, name =>
             {
-                var logger = new RemoteLogger(loggerName2, _logLevel, this);
+                var logger = new RemoteLogger(name, _logLevel, this);
                 UpdateLoggerWithLogLevel(logger);
                 return logger;
             });

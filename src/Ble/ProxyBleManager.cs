@@ -39,8 +39,8 @@ namespace CyveZo.XPlatform.RemoteCommunication.Peripheral.Ble
             _commandDispatcher = dispatcher;
             _devices = new ConcurrentDictionary<Guid, ProxyBleDevice>();
             _logger = (loggerFactory ?? new NullLoggerFactory()).CreateLogger("ProxyBleManager");
-            dispatcher.RegisterListener<StartScanCommand>(StartScanCommand);
-            dispatcher.RegisterListener<StopScanCommand>(StopScanCommand);
+            dispatcher.RegisterListener<StartScanCommand>(StartScan);
+            dispatcher.RegisterListener<StopScanCommand>(StopScan);
             _bleManager.DeviceUpdate += BleManagerOnDeviceUpdate;
             _bleManager.StateChanged += BleManagerOnStateChanged;
             _bleManager.ScanStateChanged += BleManagerScanStateChanged;
@@ -62,7 +62,7 @@ namespace CyveZo.XPlatform.RemoteCommunication.Peripheral.Ble
         /// Disconnected proxies are dropped before scanning so a device found again gets a fresh
         /// proxy instead of the "already known" warning path.
         /// </summary>
-        private async Task<ResponseBase> StartScanCommand(StartScanCommand args)
+        private async Task<ResponseBase> StartScan(StartScanCommand args)
         {
             args.TraceCommandBaseToLogger(_logger);
             try
@@ -94,7 +94,7 @@ namespace CyveZo.XPlatform.RemoteCommunication.Peripheral.Ble
             }
         }
 
-        private async Task<ResponseBase> StopScanCommand(StopScanCommand args)
+        private async Task<ResponseBase> StopScan(StopScanCommand args)
         {
             args.TraceCommandBaseToLogger(_logger);
             try
@@ -199,8 +199,8 @@ namespace CyveZo.XPlatform.RemoteCommunication.Peripheral.Ble
                     _bleManager.ScanStateChanged -= BleManagerScanStateChanged;
                     _bleManager.Dispose();
                 }
-                _commandDispatcher.UnregisterListener<StartScanCommand>(StartScanCommand);
-                _commandDispatcher.UnregisterListener<StopScanCommand>(StopScanCommand);
+                _commandDispatcher.UnregisterListener<StartScanCommand>(StartScan);
+                _commandDispatcher.UnregisterListener<StopScanCommand>(StopScan);
                 CleanupDevices();
                 _disposed = true;
             }

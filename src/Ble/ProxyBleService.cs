@@ -42,7 +42,7 @@ namespace CyveZo.XPlatform.RemoteCommunication.Peripheral.Ble
             _includedServices = new Dictionary<IBleService, ProxyBleService>();
             // Listeners are keyed by the underlying service, so commands reach only this proxy's
             // service.
-            _commandDispatcher.RegisterServiceListener<DiscoverCharacteristicsCommand>(_bleService, DiscoverCharacteristicsCommand);
+            _commandDispatcher.RegisterServiceListener<DiscoverCharacteristicsCommand>(_bleService, DiscoverCharacteristics);
             _commandDispatcher.RegisterServiceListener<DiscoverIncludedServicesCommand>(_bleService, DiscoverIncludedServices);
             _logger.Debug($"ProxyBleService with id {service.Uuid} created");
         }
@@ -70,7 +70,7 @@ namespace CyveZo.XPlatform.RemoteCommunication.Peripheral.Ble
             }
         }
 
-        private async Task<ResponseBase> DiscoverCharacteristicsCommand(DiscoverCharacteristicsCommand command)
+        private async Task<ResponseBase> DiscoverCharacteristics(DiscoverCharacteristicsCommand command)
         {
             command.TraceCommandBaseToLogger(_logger);
             try
@@ -117,7 +117,7 @@ namespace CyveZo.XPlatform.RemoteCommunication.Peripheral.Ble
             if (_disposed)
                 return;
             
-            _commandDispatcher.UnregisterServiceListener<DiscoverCharacteristicsCommand>(_bleService, DiscoverCharacteristicsCommand);
+            _commandDispatcher.UnregisterServiceListener<DiscoverCharacteristicsCommand>(_bleService, DiscoverCharacteristics);
             _commandDispatcher.UnregisterServiceListener<DiscoverIncludedServicesCommand>(_bleService, DiscoverIncludedServices);
 
             lock (_characteristicsLock)

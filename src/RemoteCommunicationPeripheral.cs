@@ -286,7 +286,7 @@ namespace CyveZo.XPlatform.RemoteCommunication.Peripheral
                 _proxyBleManager = null;
                 _remoteLoggerFactory = null;
                 ((IDisposable)EventDispatcher)?.Dispose();
-                ((IDisposable)_customInterfaceProvider)?.Dispose();
+                _customInterfaceProvider?.Dispose();
                 _customInterfaceProvider = null;
                 _disposed = true;
             }

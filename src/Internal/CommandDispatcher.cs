@@ -51,7 +51,7 @@ namespace CyveZo.XPlatform.RemoteCommunication.Peripheral.Internal
             _listenersWithId = new ConcurrentDictionary<CombinedGuidKey, CommandListenerContainer>();
             // Registers itself with the router during construction, so commands can arrive before
             // the caller holds the reference.
-            peripheralRouter.RegisterListener((ICommandListener)this);
+            peripheralRouter.RegisterListener(this);
         }
 
         /// <summary>
